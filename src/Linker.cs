@@ -1103,8 +1103,15 @@ namespace Quabeto
 						if (current_function != null)
 						{
 							il_gen = current_function.function_builder.GetILGenerator();
-							il_gen.UsingNamespace("Quabeto.Fortran");
-							il_gen.UsingNamespace(PrivateClassName);
+							try
+							{
+								il_gen.UsingNamespace("Quabeto.Fortran");
+								il_gen.UsingNamespace(PrivateClassName);
+							}
+							catch (NotImplementedException)
+							{
+								// Mono's ILGenerator has no UsingNamespace.
+							}
 						}
 						if (processing_entry_point)
 						{
