@@ -16,10 +16,11 @@ namespace Quabeto
 			int dbk_version = 0;
 			byte[] data = dbk.data;
 			int record_length;
-			for (int i = 0; i < dbk.size; i += record_length)
+			int record_end;
+			for (int i = 0; i < dbk.size; i = record_end)
 			{
 				i = read_record_length(data, i, out record_length);
-				int record_end = i + record_length;
+				record_end = i + record_length;
 				int record_type = data[i];
 				i++;
 				if (show_records)
