@@ -1238,7 +1238,8 @@ namespace Quabeto
 							}
 							if (op_index == 0x80)
 							{
-								il_gen.Emit(System.Reflection.Emit.OpCodes.Callvirt, get_type(fullname).GetMethod("set_" + member_name));
+								System.Reflection.MethodInfo setter = get_type(fullname).GetMethod("set_" + member_name);
+								il_gen.Emit(setter.IsStatic ? System.Reflection.Emit.OpCodes.Call : System.Reflection.Emit.OpCodes.Callvirt, setter);
 							}
 							else
 							{
