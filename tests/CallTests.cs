@@ -32,18 +32,21 @@ namespace Quabeto.Tests
 			string other = new dbk_writer().record(0x16, 3, 0x20).routine("SUMSQ", 0, 3, 0x20, 0x20)
 				.record(0x21, 0, 1, "X", (byte) 0, (byte) 0, 0).record(0x21, 1, 0, "Y", (byte) 0, (byte) 0, 0)
 				.record(0x3a, (short) 0).op(dbk_writer.ldind_i4).record(0x3a, (short) 0).op(dbk_writer.ldind_i4).op(dbk_writer.mul)
-				.record(0x3a, (short) 1).op(dbk_writer.ldind_i4).op(dbk_writer.add).end().save("sumsq.dbk");
+				.record(0x3a, (short) 1).op(dbk_writer.ldind_i4).op(dbk_writer.add).end()
+				// BUMP(N), N by value: stores N + 1 into its argument (mode 2), then prints it through its address (mode 1).
+				.routine("BUMP", 0, 0, 3).record(0x3a, (short) 0).ldc(1).op(dbk_writer.add).record(0x3a, unchecked((short) 0x8000))
+				.record(0x3a, (short) 0x4000).op(dbk_writer.ldind_i4).write_line(3).end().save("sumsq.dbk");
 			string main = new dbk_writer().record(0x16, 3, 0x20).record(0x24, 0, 0x21).routine("MAIN", 1, 0)
 				.record(0x4d, 1, "A").record(0x4d, 2, "B").record(1, 1, 3).record(1, 2, 3)
 				.ldc(3).variable(dbk_writer.stloc, 1).ldc(4).variable(dbk_writer.stloc, 2)
-				.record(0x0e, 50, "SUMSQ", (byte) 0, 3, 0x20, 0x20)
+				.record(0x0e, 50, "SUMSQ", (byte) 0, 3, 0x20, 0x20).record(0x0e, 52, "BUMP", (byte) 0, 0, 3).ldc(41).record(0x0d, 52, 0, (byte) 0)
 				.variable(dbk_writer.ldloca, 1).variable(dbk_writer.ldloca, 2).record(0x0d, 50, 0, (byte) 0).write_line(3)
 				// A run-time library routine: PtrFromIntPtr(IntPtr) returning void* (type 0x21).
 				.ldc(42).op(0xd3).record(0x0e, 51, "PtrFromIntPtr", (byte) 0, 0x21, 15).record(0x0d, 51, 0, (byte) 0).op(0x69).write_line(3)
 				.end().save("calls.dbk");
 			string printed;
 			Assert.Equal(0, dbk_writer.link(out printed, main, other));
-			Assert.Equal("13\n42\n", dbk_writer.run("calls.exe"));
+			Assert.Equal("42\n13\n42\n", dbk_writer.run("calls.exe"));
 			ParameterInfo[] parameters = Assembly.LoadFrom(Path.Combine(dbk_writer.directory, "calls.exe")).GetType("calls").GetMethod("SUMSQ").GetParameters();
 			Assert.Equal("x", parameters[0].Name);
 			Assert.True(parameters[0].IsIn);
