@@ -596,17 +596,17 @@ namespace Quabeto
 									break;
 
 								default:
-									il_gen.Emit(System.Reflection.Emit.OpCodes.Ldarg, arg_no);
+									il_gen.Emit(System.Reflection.Emit.OpCodes.Ldarg, (short) arg_no);
 									break;
 							}
 						}
 						else if (mode == 1)
 						{
-							il_gen.Emit(System.Reflection.Emit.OpCodes.Ldarga, arg_no);
+							il_gen.Emit(System.Reflection.Emit.OpCodes.Ldarga, (short) arg_no);
 						}
 						else if (mode == 2)
 						{
-							il_gen.Emit(System.Reflection.Emit.OpCodes.Starg, arg_no);
+							il_gen.Emit(System.Reflection.Emit.OpCodes.Starg, (short) arg_no);
 						}
 						continue;
 					}
@@ -1175,9 +1175,17 @@ namespace Quabeto
 					case 3:
 					{
 						int index = utils.bytes_to_int16(data, ref i);
-						// The operand byte is sign-extended. For example, 0xFF gives -1.
+						// The operand byte is sign-extended. For example, 0xFF gives -1. A short-form
+						// opcode takes it as its one-byte operand.
 						int operand = (sbyte) data[i];
-						il_gen.Emit(op_info[index].op, operand);
+						if ((op_info[index].op.OperandType == OperandType.ShortInlineI) || (op_info[index].op.OperandType == OperandType.ShortInlineVar))
+						{
+							il_gen.Emit(op_info[index].op, (sbyte) operand);
+						}
+						else
+						{
+							il_gen.Emit(op_info[index].op, operand);
+						}
 						continue;
 					}
 					case 4:

@@ -47,7 +47,10 @@ namespace Quabeto.Tests
 			string printed;
 			Assert.Equal(0, dbk_writer.link(out printed, main, other));
 			Assert.Equal("42\n13\n42\n", dbk_writer.run("calls.exe"));
-			ParameterInfo[] parameters = Assembly.LoadFrom(Path.Combine(dbk_writer.directory, "calls.exe")).GetType("calls").GetMethod("SUMSQ").GetParameters();
+			System.Type calls = Assembly.LoadFrom(Path.Combine(dbk_writer.directory, "calls.exe")).GetType("calls");
+			// BUMP's starg 0 and ldarga 0 each take a two-byte operand.
+			Assert.Contains("FE-0B-00-00-FE-0A-00-00-4A", System.BitConverter.ToString(calls.GetMethod("BUMP").GetMethodBody().GetILAsByteArray()));
+			ParameterInfo[] parameters = calls.GetMethod("SUMSQ").GetParameters();
 			Assert.Equal("x", parameters[0].Name);
 			Assert.True(parameters[0].IsIn);
 			Assert.Equal("y", parameters[1].Name);

@@ -24,6 +24,7 @@ namespace Quabeto.Tests
 				.record(0x22, (short) 0x21, 10000000000L).write_line(4)
 				.record(9, (short) 0x23, 2.5).record(0x2d, (short) 0x22, 4.0f).op(0x6c).op(dbk_writer.mul).write_line(6)
 				.record(3, (short) dbk_writer.ldc_i4, (byte) 0xff).record(0x4a, (short) 0x8c, 3).write_line(14)
+				.record(3, (short) 0x1f, (byte) 0xfe).write_line(3)
 				.ldc(1).record(0x2b, 12, 13).text("other").record(0x0b, (short) dbk_writer.br, 15)
 				.record(0x0c, 12).text("zero").record(0x0b, (short) dbk_writer.br, 15)
 				.record(0x0c, 13).text("one")
@@ -31,7 +32,7 @@ namespace Quabeto.Tests
 			string printed;
 			Assert.Equal(0, dbk_writer.link(out printed, dbk.save("program.dbk")));
 			Assert.Equal("", printed);
-			Assert.Equal("385\n10000000000\n10\n-1\none\n", dbk_writer.run("program.exe"));
+			Assert.Equal("385\n10000000000\n10\n-1\n-2\none\n", dbk_writer.run("program.exe"));
 		}
 
 		[Fact]
