@@ -56,10 +56,10 @@ namespace Quabeto
 				}
 				switch (record_type)
 				{
-					case 18:
+					case 0x12:
 					case 0x14:
 					case 0x2f:
-					case 60:
+					case 0x3c:
 						continue;
 
 					case 0x4f:
@@ -675,7 +675,7 @@ namespace Quabeto
 						next_call_is_checked = true;
 						continue;
 
-					case 14:
+					case 0x0e:
 					{
 						int thing_id = utils.bytes_to_int32(data, ref i);
 						name = utils.bytes_to_string(data, ref i);
@@ -897,7 +897,7 @@ namespace Quabeto
 						block.data_size = length;
 						continue;
 					}
-					case 80:
+					case 0x50:
 					{
 						// Address fixups are only collected here. They are resolved after all
 						// records have been read.
@@ -911,7 +911,7 @@ namespace Quabeto
 						global_address_fixups.Add(item);
 						continue;
 					}
-					case 30:
+					case 0x1e:
 					{
 						if (processing_entry_point)
 						{
@@ -987,13 +987,13 @@ namespace Quabeto
 						static_var.v_mode = 2;
 						continue;
 					}
-					case 10:
+					case 0x0a:
 					{
 						int label_id = utils.bytes_to_int32(data, ref i);
 						all_things[label_id] = il_gen.DefineLabel();
 						continue;
 					}
-					case 13:
+					case 0x0d:
 					{
 						int index = utils.bytes_to_int32(data, ref i);
 						System.Reflection.MethodInfo method = (System.Reflection.MethodInfo) all_things[index];
@@ -1017,7 +1017,7 @@ namespace Quabeto
 						}
 						continue;
 					}
-					case 15:
+					case 0x0f:
 					{
 						name = utils.bytes_to_string(data, ref i);
 						fixLocalName(ref name, false);
@@ -1039,7 +1039,7 @@ namespace Quabeto
 						}
 						continue;
 					}
-					case 11:
+					case 0x0b:
 					{
 						int index = utils.bytes_to_int16(data, ref i);
 						int label_id = utils.bytes_to_int32(data, ref i);
@@ -1052,7 +1052,7 @@ namespace Quabeto
 						il_gen.Emit(System.Reflection.Emit.OpCodes.Switch, labels);
 						continue;
 					}
-					case 12:
+					case 0x0c:
 					{
 						int label_id = utils.bytes_to_int32(data, ref i);
 						Label label = (Label) all_things[label_id];
@@ -1216,7 +1216,7 @@ namespace Quabeto
 						il_gen.Emit(op_info[index].op, value);
 						continue;
 					}
-					case 70:
+					case 0x46:
 					{
 						int op_index = utils.bytes_to_int16(data, ref i);
 						name = utils.bytes_to_string(data, ref i);
@@ -1522,7 +1522,7 @@ namespace Quabeto
 						il_gen.BeginScope();
 						continue;
 
-					case 40:
+					case 0x28:
 						il_gen.EndScope();
 						continue;
 
@@ -1539,7 +1539,7 @@ namespace Quabeto
 						list = new ArrayList();
 						continue;
 					}
-					case 50:
+					case 0x32:
 					{
 						int item_id = utils.bytes_to_int32(data, ref i);
 						// An id of -1 ends the routine's debug info. A zero byte is appended, and
