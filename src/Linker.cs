@@ -861,11 +861,11 @@ namespace Quabeto
 							// becomes a plain int field instead.
 							if (length == 0)
 							{
-								constant.builder = private_type.DefineField(constant.name, typeof(int), FieldAttributes.Private | FieldAttributes.FamANDAssem | FieldAttributes.Static);
+								constant.builder = private_type.DefineField(constant.name, typeof(int), FieldAttributes.Assembly | FieldAttributes.Static);
 							}
 							else
 							{
-								constant.builder = private_type.DefineInitializedData(constant.name, initValue, FieldAttributes.Private | FieldAttributes.FamANDAssem | FieldAttributes.Static);
+								constant.builder = private_type.DefineInitializedData(constant.name, initValue, FieldAttributes.Assembly | FieldAttributes.Static);
 							}
 							constant.v_mode = 2;
 						}
@@ -1637,12 +1637,12 @@ namespace Quabeto
 									debug_var.v_mode = 2;
 									debug_var.builder = global_type.DefineField(debug_var.name, debug_var.type, FieldAttributes.Static | FieldAttributes.Public);
 									attach_dbg_attribute((FieldBuilder) debug_var.builder, dest);
-									global_type.DefineInitializedData(debug_var.name + "debug", dest, FieldAttributes.Private | FieldAttributes.FamANDAssem | FieldAttributes.Static);
+									global_type.DefineInitializedData(debug_var.name + "debug", dest, FieldAttributes.Assembly | FieldAttributes.Static);
 								}
 								else
 								{
 									attach_dbg_attribute((FieldBuilder) block.builder, dest);
-									global_type.DefineInitializedData(block.name + "debug", dest, FieldAttributes.Private | FieldAttributes.FamANDAssem | FieldAttributes.Static);
+									global_type.DefineInitializedData(block.name + "debug", dest, FieldAttributes.Assembly | FieldAttributes.Static);
 								}
 							}
 							// Each COMMON reference adds a name and four integers to the routine's
