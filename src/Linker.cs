@@ -51,8 +51,7 @@ namespace Quabeto
 				i++;
 				if (show_records)
 				{
-					object[] objArray1 = new object[] { "DBK(2) record ", record_type, "  ", record_names[record_type], '\n' };
-					Console.Write(string.Concat(objArray1));
+					Console.Write(string.Concat("DBK(2) record ", record_type, "  ", record_names[record_type], '\n'));
 				}
 				switch (record_type)
 				{
@@ -275,8 +274,7 @@ namespace Quabeto
 						}
 						else
 						{
-							int index = all_equivalence_blocks.Count;
-							block = (equivalence_block) all_equivalence_blocks[index - 1];
+							block = (equivalence_block) all_equivalence_blocks[all_equivalence_blocks.Count - 1];
 						}
 						if ((flags & 4) != 0)
 						{
@@ -472,8 +470,7 @@ namespace Quabeto
 						if (!contains_line_number_info)
 						{
 							contains_line_number_info = true;
-							object[] constructorArgs = new object[] { true, true };
-							assembly_bldr.SetCustomAttribute(GetCustomAttributeBuilder(typeof(System.Diagnostics.DebuggableAttribute), constructorArgs));
+							assembly_bldr.SetCustomAttribute(GetCustomAttributeBuilder(typeof(System.Diagnostics.DebuggableAttribute), new object[] { true, true }));
 						}
 						continue;
 					}
@@ -783,7 +780,7 @@ namespace Quabeto
 					{
 						int thing_id = utils.bytes_to_int32(data, ref i);
 						int type_index = utils.bytes_to_int32(data, ref i);
-						long count = (dbk_version > 0) ? utils.bytes_to_int64(data, ref i) : ((long) utils.bytes_to_int32(data, ref i));
+						long count = (dbk_version > 0) ? utils.bytes_to_int64(data, ref i) : utils.bytes_to_int32(data, ref i);
 						variable block_var = (variable) all_things[thing_id];
 						block_var.type = find_block_type(type_index, count);
 						if (block_var.equivalence_block == null)
@@ -798,7 +795,7 @@ namespace Quabeto
 					{
 						int thing_id = utils.bytes_to_int32(data, ref i);
 						int type_index = utils.bytes_to_int32(data, ref i);
-						long count = (dbk_version > 0) ? utils.bytes_to_int64(data, ref i) : ((long) utils.bytes_to_int32(data, ref i));
+						long count = (dbk_version > 0) ? utils.bytes_to_int64(data, ref i) : utils.bytes_to_int32(data, ref i);
 						variable block_var = (variable) all_things[thing_id];
 						block_var.type = find_block_type(type_index, count);
 						// Size in bytes is the count times the element size. For example, 10
@@ -1376,8 +1373,7 @@ namespace Quabeto
 					case 8:
 					{
 						il_gen.Emit(System.Reflection.Emit.OpCodes.Ldstr, "Just testing");
-						Type[] parameterTypes = new Type[] { typeof(string) };
-						il_gen.Emit(System.Reflection.Emit.OpCodes.Call, typeof(System.Console).GetMethod("WriteLine", parameterTypes));
+						il_gen.Emit(System.Reflection.Emit.OpCodes.Call, typeof(System.Console).GetMethod("WriteLine", new Type[] { typeof(string) }));
 						continue;
 					}
 					case 0x49:
@@ -1393,7 +1389,7 @@ namespace Quabeto
 							case 0:
 								if (field != null)
 								{
-									il_gen.Emit(System.Reflection.Emit.OpCodes.Ldfld, owner_type.GetField(name));
+									il_gen.Emit(System.Reflection.Emit.OpCodes.Ldfld, field);
 								}
 								else
 								{
@@ -1404,7 +1400,7 @@ namespace Quabeto
 							case 1:
 								if (field != null)
 								{
-									il_gen.Emit(System.Reflection.Emit.OpCodes.Stfld, owner_type.GetField(name));
+									il_gen.Emit(System.Reflection.Emit.OpCodes.Stfld, field);
 								}
 								else
 								{
@@ -1417,7 +1413,7 @@ namespace Quabeto
 								{
 									fatal_error("Illegal attempt to load address of property");
 								}
-								il_gen.Emit(System.Reflection.Emit.OpCodes.Ldflda, owner_type.GetField(name));
+								il_gen.Emit(System.Reflection.Emit.OpCodes.Ldflda, field);
 								break;
 						}
 						continue;
@@ -1616,7 +1612,6 @@ namespace Quabeto
 							}
 							if (crepn == null)
 							{
-								object[] name_parts;
 								int data_length = utils.bytes_to_int32(data, ref i);
 								crepn = new common_block_representation();
 								crepn.crc = crc;
@@ -1632,8 +1627,7 @@ namespace Quabeto
 								{
 									variable debug_var = new variable();
 									debug_var.type = typeof(int);
-									name_parts = new object[] { "/", name, "/", crepn.index };
-									debug_var.name = string.Concat(name_parts);
+									debug_var.name = "/" + name + "/" + crepn.index;
 									debug_var.v_mode = 2;
 									debug_var.builder = global_type.DefineField(debug_var.name, debug_var.type, FieldAttributes.Static | FieldAttributes.Public);
 									attach_dbg_attribute((FieldBuilder) debug_var.builder, dest);
