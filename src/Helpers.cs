@@ -12,7 +12,8 @@ namespace Quabeto
 	{
 		private const int ms_op_ldsfld = 0x7e;
 		private const int ms_op_ldsflda = 0x7f;
-		private const int ms_op_conv_ovf_i4_un = 0x84;
+		/// <summary>The end column of a line's sequence point (record 0x20): a source line has at most 132 columns.</summary>
+		private const int line_end_column = 132;
 
 		/// <summary>
 		/// The opcodes by op index: a one-byte opcode at its value, a two-byte opcode 0xFE nn at

@@ -13,8 +13,8 @@ namespace Quabeto
 		/// <summary>
 		/// Second pass over one object record stream. Each record is a length, then a type byte,
 		/// then a body. Every case leaves the next record to the loop step, so a case may read less
-		/// than its whole body. Entry-point copies made by record 0x37 are queued in list and run
-		/// by a record 7 or at the end of the stream.
+		/// than its whole body. Entry-point copies made by record 0x37 are queued in entry_copies
+		/// and run by a record 7 or at the end of the stream.
 		/// </summary>
 		private static unsafe void pass2_dbk(dbk_source dbk)
 		{
@@ -26,7 +26,7 @@ namespace Quabeto
 			// These are shared fields, so each nested pass2_dbk call also starts them afresh.
 			all_equivalence_blocks = new ArrayList();
 			function_attributes = new ArrayList();
-			ArrayList list = new ArrayList();
+			ArrayList entry_copies = new ArrayList();
 			MemoryStream stream = new MemoryStream();
 			int record_start;
 			int record_length;
@@ -260,8 +260,8 @@ namespace Quabeto
 							item_size = utils.bytes_to_int32(data, ref i);
 							item_offset = utils.bytes_to_int32(data, ref i);
 						}
-						int ID = utils.bytes_to_int32(data, ref i);
-						variable equivalenced_variable = (variable) all_things[ID];
+						int thing_id = utils.bytes_to_int32(data, ref i);
+						variable equivalenced_variable = (variable) all_things[thing_id];
 						name = equivalenced_variable.name;
 						equivalence_block block = null;
 						// Bit 0 opens a new block. Without it the item joins the most recently
@@ -295,10 +295,10 @@ namespace Quabeto
 					case 0x30:
 					{
 						name = utils.bytes_to_string(data, ref i);
-						int first_param = utils.bytes_to_int32(data, ref i);
-						int second_param = utils.bytes_to_int32(data, ref i);
+						int derived_type_id = utils.bytes_to_int32(data, ref i);
+						int derived_type_size = utils.bytes_to_int32(data, ref i);
 						Type type = (Type) all_derived_types[name];
-						init_type(type, first_param, second_param, name);
+						init_type(type, derived_type_id, derived_type_size, name);
 						// Each derived type name is recorded only once.
 						if (derived_type_ids.IndexOf(name) < 0)
 						{
@@ -335,20 +335,20 @@ namespace Quabeto
 							System.Reflection.ConstructorInfo info = null;
 							foreach (System.Reflection.ConstructorInfo candidate in constructors)
 							{
-								string str = candidate.Name + "(";
+								string candidate_text = candidate.Name + "(";
 								System.Reflection.ParameterInfo[] parameters = candidate.GetParameters();
 								for (int p = 0; p < parameters.Length; p++)
 								{
-									str += parameters[p].ParameterType.ToString();
+									candidate_text += parameters[p].ParameterType.ToString();
 									if (p < (parameters.Length - 1))
 									{
-										str += ",";
+										candidate_text += ",";
 									}
 								}
-								str += ")";
+								candidate_text += ")";
 								// Matching is by substring, so the first candidate in reflection
 								// order whose text contains the signature is taken.
-								if (str.IndexOf(signature) >= 0)
+								if (candidate_text.IndexOf(signature) >= 0)
 								{
 									info = candidate;
 									break;
@@ -367,18 +367,18 @@ namespace Quabeto
 							System.Reflection.MethodInfo method = null;
 							foreach (System.Reflection.MethodInfo candidate in methods)
 							{
-								string str2 = candidate.Name + "(";
+								string candidate_text = candidate.Name + "(";
 								System.Reflection.ParameterInfo[] parameters = candidate.GetParameters();
 								for (int p = 0; p < parameters.Length; p++)
 								{
-									str2 += parameters[p].ParameterType.ToString();
+									candidate_text += parameters[p].ParameterType.ToString();
 									if (p < (parameters.Length - 1))
 									{
-										str2 += ",";
+										candidate_text += ",";
 									}
 								}
-								str2 += ")";
-								if (str2.IndexOf(signature) >= 0)
+								candidate_text += ")";
+								if (candidate_text.IndexOf(signature) >= 0)
 								{
 									method = candidate;
 									break;
@@ -463,7 +463,7 @@ namespace Quabeto
 						// while a method is being generated.
 						if (((symDoc != null) && (file_name == CurrentSourceFileName)) && (il_gen != null))
 						{
-							il_gen.MarkSequencePoint(symDoc, row, 0, row, ms_op_conv_ovf_i4_un);
+							il_gen.MarkSequencePoint(symDoc, row, 0, row, line_end_column);
 						}
 						// The first line record makes the assembly debuggable, and this happens
 						// only once.
@@ -762,9 +762,9 @@ namespace Quabeto
 					}
 					case 1:
 					{
-						int ID = utils.bytes_to_int32(data, ref i);
+						int thing_id = utils.bytes_to_int32(data, ref i);
 						declared_type = utils.bytes_to_int32(data, ref i);
-						variable variable = (variable) all_things[ID];
+						variable variable = (variable) all_things[thing_id];
 						variable.type = (Type) all_types[declared_type];
 						// Equivalenced variables get no local of their own. They live in their
 						// block's container.
@@ -828,7 +828,7 @@ namespace Quabeto
 							continue;
 						}
 						name = utils.bytes_to_string(data, ref i);
-						int ID = utils.bytes_to_int32(data, ref i);
+						int thing_id = utils.bytes_to_int32(data, ref i);
 						int length = utils.bytes_to_int32(data, ref i);
 						// An unnamed constant gets a generated name from a hex counter. For
 						// example, counter 26 gives "c1a".
@@ -869,7 +869,7 @@ namespace Quabeto
 						if (constant != null)
 						{
 							all_constants[name] = constant;
-							all_things[ID] = constant;
+							all_things[thing_id] = constant;
 						}
 						continue;
 					}
@@ -888,9 +888,9 @@ namespace Quabeto
 						}
 						// The initial data is the rest of the record body.
 						int length = (record_body + record_length) - i;
-						byte[] destinationArray = new byte[length];
-						Array.Copy(data, i, destinationArray, 0, length);
-						block.data = destinationArray;
+						byte[] initial_data = new byte[length];
+						Array.Copy(data, i, initial_data, 0, length);
+						block.data = initial_data;
 						block.data_size = length;
 						continue;
 					}
@@ -1078,7 +1078,7 @@ namespace Quabeto
 						seek_function(name);
 						// The entry's code is queued rather than emitted here. It is linked by the
 						// next record 7 or at the end of this stream.
-						list.Add(duplicate_entry_code(dbk, record_body, name, (Type) all_types[return_type_id], argument_types, values, entry_info));
+						entry_copies.Add(duplicate_entry_code(dbk, record_body, name, (Type) all_types[return_type_id], argument_types, values, entry_info));
 						continue;
 					}
 					case 0x39:
@@ -1493,10 +1493,10 @@ namespace Quabeto
 					case 0x26:
 					{
 						int length = utils.bytes_to_int32(data, ref i);
-						byte[] buffer3 = new byte[length];
+						byte[] string_bytes = new byte[length];
 						if (length > 0)
 						{
-							Array.Copy(data, i, buffer3, 0, length);
+							Array.Copy(data, i, string_bytes, 0, length);
 						}
 						if (length == 0)
 						{
@@ -1504,7 +1504,7 @@ namespace Quabeto
 						}
 						else
 						{
-							fixed (byte* bytes_ptr = buffer3)
+							fixed (byte* bytes_ptr = string_bytes)
 							{
 								// The bytes are turned into a string through the sbyte*
 								// constructor, which uses the system's default code page.
@@ -1524,7 +1524,7 @@ namespace Quabeto
 
 					case 7:
 					{
-						foreach (dbk_source pending in list)
+						foreach (dbk_source pending in entry_copies)
 						{
 							// Nested passes inherit this stream's record version. The default is
 							// set back to 0 afterwards, so it applies only to these nested passes.
@@ -1532,7 +1532,7 @@ namespace Quabeto
 							pass2_dbk(pending);
 							default_dbk_version = 0;
 						}
-						list = new ArrayList();
+						entry_copies = new ArrayList();
 						continue;
 					}
 					case 0x32:
@@ -1544,12 +1544,12 @@ namespace Quabeto
 						if (item_id == -1)
 						{
 							stream.WriteByte(0);
-							byte[] customAttr = stream.ToArray();
-							if (customAttr.Length > 4)
+							byte[] debug_data = stream.ToArray();
+							if (debug_data.Length > 4)
 							{
 								Type attrType = typeof(Quabeto.Fortran.DebugInfoAttribute);
 								Type[] constructor_types = new Type[] { typeof(byte[]) };
-								object[] constructor_args = new object[] { customAttr };
+								object[] constructor_args = new object[] { debug_data };
 								System.Reflection.ConstructorInfo con = attrType.GetConstructor(constructor_types);
 								CustomAttributeBuilder attr = new CustomAttributeBuilder(con, constructor_args);
 								current_function.function_builder.SetCustomAttribute(attr);
@@ -1599,13 +1599,13 @@ namespace Quabeto
 							}
 							else
 							{
-								foreach (common_block_representation tmp in block.debug_representations)
+								foreach (common_block_representation representation in block.debug_representations)
 								{
 									// Layouts of the same COMMON block are shared when both the
 									// crc and the variable count match.
-									if ((tmp.crc == crc) && (tmp.num_vars == var_count))
+									if ((representation.crc == crc) && (representation.num_vars == var_count))
 									{
-										crepn = tmp;
+										crepn = representation;
 										break;
 									}
 								}
@@ -1617,8 +1617,8 @@ namespace Quabeto
 								crepn.crc = crc;
 								crepn.num_vars = var_count;
 								crepn.index = block.debug_representations.Count;
-								byte[] dest = new byte[data_length];
-								Array.Copy(data, i, dest, 0, data_length);
+								byte[] debug_data = new byte[data_length];
+								Array.Copy(data, i, debug_data, 0, data_length);
 								block.debug_representations.Add(crepn);
 								// The first layout is attached to the block's own field. Each
 								// later one gets an extra int field named like "/name/1" to carry
@@ -1630,13 +1630,13 @@ namespace Quabeto
 									debug_var.name = "/" + name + "/" + crepn.index;
 									debug_var.v_mode = 2;
 									debug_var.builder = global_type.DefineField(debug_var.name, debug_var.type, FieldAttributes.Static | FieldAttributes.Public);
-									attach_dbg_attribute((FieldBuilder) debug_var.builder, dest);
-									global_type.DefineInitializedData(debug_var.name + "debug", dest, FieldAttributes.Assembly | FieldAttributes.Static);
+									attach_dbg_attribute((FieldBuilder) debug_var.builder, debug_data);
+									global_type.DefineInitializedData(debug_var.name + "debug", debug_data, FieldAttributes.Assembly | FieldAttributes.Static);
 								}
 								else
 								{
-									attach_dbg_attribute((FieldBuilder) block.builder, dest);
-									global_type.DefineInitializedData(block.name + "debug", dest, FieldAttributes.Assembly | FieldAttributes.Static);
+									attach_dbg_attribute((FieldBuilder) block.builder, debug_data);
+									global_type.DefineInitializedData(block.name + "debug", debug_data, FieldAttributes.Assembly | FieldAttributes.Static);
 								}
 							}
 							// Each COMMON reference adds a name and four integers to the routine's
@@ -1656,7 +1656,7 @@ namespace Quabeto
 			}
 			// Entries still queued when the stream ends are linked here, in the same way as at
 			// record 7.
-			foreach (dbk_source source in list)
+			foreach (dbk_source source in entry_copies)
 			{
 				default_dbk_version = dbk_version;
 				pass2_dbk(source);
